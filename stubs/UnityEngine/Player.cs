@@ -23,6 +23,7 @@ namespace UnityEngine
             foreach (var go in objects) Object.Destroy(go);
             objects.Clear();
             sceneIndex = buildIndex;
+            pendingLoad = -1;
             pendingAwake = new List<Component>();
             try { scenes[buildIndex](); }
             finally
