@@ -86,6 +86,8 @@ namespace UnityEngine
         public Component GetComponent(Type type) =>
             type.IsInstanceOfType(transform) ? transform : components.FirstOrDefault(type.IsInstanceOfType);
 
+        public T[] GetComponents<T>() where T : class => components.OfType<T>().ToArray();
+
         public T GetComponentInChildren<T>() where T : class
         {
             if (!activeInHierarchy) return null;
@@ -110,6 +112,7 @@ namespace UnityEngine
         public override string name { get => gameObject.name; set => gameObject.name = value; }
         internal void Attach(GameObject go) => gameObject = go;
         public T GetComponent<T>() where T : class => gameObject.GetComponent<T>();
+        public T[] GetComponents<T>() where T : class => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() where T : class => gameObject.GetComponentInChildren<T>();
     }
 
