@@ -33,9 +33,12 @@ public class JobTests
         Kb.wKey.Press();
         Assert.True(Arena.PlayUntil(() => Arena.Apart(game) < 4.3f));
         Kb.wKey.Release();
+        var slashes = new List<string>();
+        player.OnEvent += e => { if (e.StartsWith("slash") || e == "hit_heavy") slashes.Add(e); };
         for (int i = 0; i < 3; i++) { Arena.Click(); Arena.Play(.3f); }
         Arena.Play(1);
         Assert.Equal(3, player.LongestCombo);
+        Assert.Equal(new[] { "slash", "slash", "slash_heavy", "hit_heavy" }, slashes);
         Assert.Equal(100 - 3 * player.attackDamage, boss.HP, 3);
 
         boss.TakeHit(boss.HP, player.transform.position);
