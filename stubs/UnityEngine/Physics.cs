@@ -39,7 +39,7 @@ namespace UnityEngine
     {
         internal static IEnumerable<BoxCollider> Boxes(QueryTriggerInteraction q) =>
             UnityPlayer.objects.Where(g => g && g.activeInHierarchy).SelectMany(g => g.components)
-                .OfType<BoxCollider>().Where(b => b.enabled && !(b.isTrigger && q == QueryTriggerInteraction.Ignore));
+                .OfType<BoxCollider>().Where(b => b && b.enabled && !(b.isTrigger && q == QueryTriggerInteraction.Ignore));
 
         // Slab test of a ray against a box grown by radius; false when the ray starts inside it.
         static bool Cast(Vector3 o, Vector3 d, Vector3 min, Vector3 max, float radius, out float enter)
