@@ -18,13 +18,9 @@ namespace UnityEngine
         public static T FindFirstObjectByType<T>() where T : Object =>
             UnityPlayer.objects.Where(g => g && g.activeInHierarchy)
                 .SelectMany(g => g.components).OfType<T>().FirstOrDefault();
-        public override string ToString() => $"{name} ({GetType().Name})";
     }
 
-    public class ScriptableObject : Object
-    {
-        public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
-    }
+    public class ScriptableObject : Object { }
 
     public struct Scene
     {
@@ -34,11 +30,10 @@ namespace UnityEngine
     public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
-        public Transform transform { get; private set; }
+        public Transform transform { get; }
         public bool activeSelf { get; private set; } = true;
         public Scene scene { get; }
         public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public GameObject gameObject => this;
 
         public GameObject(string name, params Type[] types)
         {
@@ -49,7 +44,6 @@ namespace UnityEngine
             UnityPlayer.objects.Add(this);
             foreach (var t in types) if (!typeof(Transform).IsAssignableFrom(t)) AddComponent(t);
         }
-        public GameObject() : this("New Game Object") { }
 
         public void SetActive(bool value)
         {
@@ -65,15 +59,10 @@ namespace UnityEngine
             foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))
                 foreach (var need in rc.types)
                     if (GetComponent(need) == null) AddComponent(need);
+            // UI objects are made with typeof(RectTransform), so their transform is one already.
             if (typeof(Transform).IsAssignableFrom(type))
-            {
-                if (type.IsInstanceOfType(transform)) return transform;
-                var rt = new RectTransform();   // UI components turn the Transform into a RectTransform
-                rt.Attach(this);
-                rt.TakeOver(transform);
-                transform = rt;
-                return rt;
-            }
+                return type.IsInstanceOfType(transform) ? transform
+                    : throw new NotSupportedException($"{name}: make it with typeof({type.Name})");
             var c = (Component)Activator.CreateInstance(type);
             c.Attach(this);
             components.Add(c);
@@ -188,13 +177,6 @@ namespace UnityEngine
             p?.children.Add(this);
             if (worldPositionStays) { position = wp; rotation = wr; }
         }
-        internal void TakeOver(Transform old)
-        {
-            localPosition = old.localPosition; localRotation = old.localRotation; localScale = old.localScale;
-            SetParent(old.parentT, false);
-            old.SetParent(null, false);
-            foreach (var c in old.children.ToArray()) c.SetParent(this, false);
-        }
 
         public int childCount => children.Count;
         public Transform GetChild(int i) => children[i];
@@ -217,7 +199,6 @@ namespace UnityEngine
         public Vector3 lossyScale => parentT != null ? Vector3.Scale(parentT.lossyScale, localScale) : localScale;
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
 
         static Vector3 Unscale(Vector3 v, Vector3 s) => new Vector3(v.x / s.x, v.y / s.y, v.z / s.z);

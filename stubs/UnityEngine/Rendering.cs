@@ -15,7 +15,6 @@ namespace UnityEngine
             return id;
         }
         public static void SetGlobalFloat(int id, float value) => globals[id] = value;
-        public static float GetGlobalFloat(int id) => globals.TryGetValue(id, out float v) ? v : 0;
     }
 
     public class Material : Object
@@ -98,7 +97,6 @@ namespace UnityEngine
             stateTime = fixedTimeOffset;
         }
         public void SetFloat(string name, float value) => floats[name] = value;
-        public float GetFloat(string name) => floats.TryGetValue(name, out float v) ? v : 0;
         public void Update(float deltaTime) => stateTime += deltaTime * speed;
     }
 
