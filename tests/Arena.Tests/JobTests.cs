@@ -102,6 +102,16 @@ public class JobTests
         Assert.Equal(100, boss.HP);            // not yet at the impact time
         Arena.Play(.2f);
         Assert.Equal(100 - player.attackDamage, boss.HP, 3);
+        // Clip timing set for one swing only: the second swing keeps its own.
+        player.comboImpact = new[] { .1f, .1f };
+        player.comboCancel = player.comboLength = new[] { .3f };
+        Arena.Play(1);
+        Arena.Place(game, 4);
+        Arena.Click();
+        Arena.Play(.3f);
+        Arena.Click();
+        Arena.Play(.4f);
+        Assert.Equal((2, 100 - 3 * player.attackDamage), (player.LastHitStep, boss.HP));
 
         player.transform.position = new Vector3(0, 0, -14.5f);
         Arena.Hold(1, Kb.sKey);

@@ -322,7 +322,7 @@ public class ArenaPlayer : MonoBehaviour
             attackCancel = 0f;
             attackElapsed = 0f;
             bool clipTiming = attackCombos && comboImpact != null && comboImpact.Length >= attackStep
-                && comboCancel != null && comboLength != null;
+                && comboCancel != null && comboCancel.Length >= attackStep && comboLength != null && comboLength.Length >= attackStep;
             if (clipTiming)
             {
                 impactTime = comboImpact[attackStep - 1];
