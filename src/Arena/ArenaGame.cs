@@ -146,7 +146,7 @@ public class ArenaGame : MonoBehaviour
     {
         if (!cam || !boss || !player) return;
         Vector3 bossEyes = boss.transform.position + Vector3.up * 2.4f;
-        if (boss.State == ArenaBoss.S.Intro && introStart)
+        if (boss.State == ArenaBoss.BossState.Intro && introStart)
         {
             float t = Mathf.SmoothStep(0, 1, boss.StateTime / boss.introTime);
             Vector3 end = Vector3.Lerp(introStart.position, bossEyes, 0.55f);
@@ -163,7 +163,7 @@ public class ArenaGame : MonoBehaviour
         Vector3 desired = player.transform.position + back * camDistance + Vector3.up * camHeight + shoulder;
         Vector3 lookAt = Vector3.Lerp(player.transform.position + Vector3.up * 1.2f, bossEyes, 0.55f);
 
-        if (boss.State == ArenaBoss.S.Dead && deathSide != Vector3.zero)
+        if (boss.State == ArenaBoss.BossState.Dead && deathSide != Vector3.zero)
         {
             deathCam = Mathf.MoveTowards(deathCam, 1, rawDt / 1.4f);
             float t = Mathf.SmoothStep(0, 1, deathCam);
@@ -175,7 +175,7 @@ public class ArenaGame : MonoBehaviour
         if (!camBaseSet) { camBase = cam.transform.position; camBaseSet = true; }
         camBase = Vector3.SmoothDamp(camBase, desired, ref camVel, 1 / camSmooth, float.PositiveInfinity, rawDt);
         cam.transform.position = camBase + GameFeel.ShakeOffset();
-        if (boss.State == ArenaBoss.S.Victory)
+        if (boss.State == ArenaBoss.BossState.Victory)
             lookAt = Vector3.Lerp(lookAt, bossEyes + Vector3.up * 0.65f,
                                   Mathf.SmoothStep(0, 0.85f, boss.StateTime / .9f));
         cam.transform.rotation = Quaternion.Slerp(cam.transform.rotation,
@@ -188,10 +188,10 @@ public class ArenaGame : MonoBehaviour
         if (!boss) return;
         if (nameCard)
         {
-            float t = boss.State == ArenaBoss.S.Intro ? boss.StateTime : 99;
+            float t = boss.State == ArenaBoss.BossState.Intro ? boss.StateTime : 99;
             nameCard.alpha = Mathf.Clamp01((t - 1.4f) / 0.4f) * Mathf.Clamp01((boss.introTime - 0.2f - t) / 0.5f);
         }
-        if (hud) hud.alpha = Mathf.MoveTowards(hud.alpha, boss.State == ArenaBoss.S.Intro ? 0 : 1, rawDt * 2);
+        if (hud) hud.alpha = Mathf.MoveTowards(hud.alpha, boss.State == ArenaBoss.BossState.Intro ? 0 : 1, rawDt * 2);
         float fraction = boss.HP / boss.maxHP;
         if (bossFill) bossFill.fillAmount = fraction;
         // The trail drains slowly after a loss and snaps up on a heal.
@@ -201,7 +201,7 @@ public class ArenaGame : MonoBehaviour
         if (playerFill && player) playerFill.fillAmount = player.HP / player.maxHP;
         if (bossBar)
         {
-            if (boss.State != ArenaBoss.S.Intro) barReveal += rawDt;
+            if (boss.State != ArenaBoss.BossState.Intro) barReveal += rawDt;
             bossBar.reveal = Mathf.SmoothStep(0, 1, (barReveal - 0.25f) / 1.2f);
             bossBar.hot = boss.Phase2 && boss.Alive;
             bossBar.Step(fraction, rawDt);
@@ -232,7 +232,7 @@ public class ArenaGame : MonoBehaviour
             if (!boss.Alive || player.HP <= 0)
             {
                 resultTime += rawDt;
-                bool won = boss.State == ArenaBoss.S.Victory;
+                bool won = boss.State == ArenaBoss.BossState.Victory;
                 result.enabled = won ? boss.StateTime >= 2.3f : resultTime > 1.3f;
                 result.text = won ? "ZARAKHUL WINS" : boss.Alive ? "YOU FELL" : "ZARAKHUL DEFEATED";
                 if (retry) retry.enabled = result.enabled && Application.isPlaying;

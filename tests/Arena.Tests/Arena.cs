@@ -50,7 +50,7 @@ static class Arena
     {
         var game = Load();
         game.player.maxHP = playerHP;
-        PlayUntil(() => game.boss.State == ArenaBoss.S.Chase);
+        PlayUntil(() => game.boss.State == ArenaBoss.BossState.Chase);
         Place(game, distance);
         return game;
     }

@@ -4,7 +4,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
-using S = ArenaBoss.S;
+using BossState = ArenaBoss.BossState;
 
 /// <summary>One test a job of ../shared/jobs.md, on the scene that the host builds.</summary>
 public class JobTests
@@ -18,16 +18,16 @@ public class JobTests
         var (boss, player) = (game.boss, game.player);
         Arena.Play(2.5f);
         Assert.Equal(1, game.nameCard.alpha, 3);
-        Assert.True(Arena.PlayUntil(() => boss.State == S.Chase));
+        Assert.True(Arena.PlayUntil(() => boss.State == BossState.Chase));
         // W walks toward the boss, relative to the camera behind the player.
         Kb.wKey.Press();
-        Assert.True(Arena.PlayUntil(() => boss.State == S.Telegraph));
+        Assert.True(Arena.PlayUntil(() => boss.State == BossState.Telegraph));
         Kb.wKey.Release();
         Assert.True(player.transform.position.z > -4);
         // A with Space dodges out of the ring, to the boss's left.
         Arena.Hold(.5f, Kb.aKey, Kb.spaceKey);
         Assert.Equal(1, player.LeftDodges);
-        Assert.True(Arena.PlayUntil(() => boss.State == S.Recover));
+        Assert.True(Arena.PlayUntil(() => boss.State == BossState.Recover));
         Assert.Equal(100, player.HP);
         // Back in reach, three clicks chain the combo.
         Kb.wKey.Press();
@@ -49,7 +49,7 @@ public class JobTests
         var again = Object.FindFirstObjectByType<ArenaGame>();
         Assert.NotSame(game, again);
         Assert.False(game.boss);
-        Assert.Equal((S.Intro, 100f), (again.boss.State, again.boss.HP));
+        Assert.Equal((BossState.Intro, 100f), (again.boss.State, again.boss.HP));
     }
 
     [Fact]
@@ -131,7 +131,7 @@ public class JobTests
             if (e == "telegraph") strikes.Add(boss.ActiveStrike);
             if (e == "fireball_charge") hpBeforeCast = player.HP;
         };
-        Assert.True(Arena.PlayUntil(() => boss.State == S.Cast && boss.StateTime > .5f, 40));
+        Assert.True(Arena.PlayUntil(() => boss.State == BossState.Cast && boss.StateTime > .5f, 40));
         Assert.Equal(new[] { 0, 1, 2, 0, 1 }, strikes);
         Assert.True(fireball.gameObject.activeSelf);
         charged = fireball.orb.localScale.x;
@@ -144,8 +144,8 @@ public class JobTests
         Assert.Equal(0, GameFeel.Step(0));     // the burst's hit-stop
 
         strikes.Clear();
-        Assert.True(Arena.PlayUntil(() => boss.State != S.Cast));
-        Assert.True(Arena.PlayUntil(() => boss.State == S.Cast, 60));
+        Assert.True(Arena.PlayUntil(() => boss.State != BossState.Cast));
+        Assert.True(Arena.PlayUntil(() => boss.State == BossState.Cast, 60));
         Assert.Equal(new[] { 2, 0, 1, 2, 0, 1 }, strikes);
         Assert.True(Arena.PlayUntil(() => boss.MovesBeforeFireball == 6, 2));
     }
@@ -164,7 +164,7 @@ public class PresentationTests
         Arena.Play(boss.introTime - .1f);
         Assert.True(Vector3.Distance(cam.position, eyes) < start * .5f);
         Assert.InRange(game.cam.fieldOfView, 38, 39);
-        Assert.True(Arena.PlayUntil(() => boss.State == ArenaBoss.S.Chase));
+        Assert.True(Arena.PlayUntil(() => boss.State == ArenaBoss.BossState.Chase));
         Arena.Play(2);
         // Behind the player, on the line from the boss, looking past the player toward the boss.
         Vector3 fromBoss = player.transform.position - boss.transform.position; fromBoss.y = 0;
@@ -196,7 +196,7 @@ public class PresentationTests
         var (boss, player) = (game.boss, game.player);
         Arena.Play(2.5f);
         Assert.Equal((0f, 1f), (game.hud.alpha, game.nameCard.alpha));
-        Assert.True(Arena.PlayUntil(() => boss.State == ArenaBoss.S.Chase));
+        Assert.True(Arena.PlayUntil(() => boss.State == ArenaBoss.BossState.Chase));
         Arena.Play(2);
         Assert.Equal((1f, 0f), (game.hud.alpha, game.nameCard.alpha));
         Assert.Equal(1, game.bossBar.trail.fillAmount);   // revealed
@@ -250,7 +250,7 @@ public class PresentationTests
 
         Arena.Play(1.1f);                                       // the roar
         Assert.Contains(sources, s => s.isPlaying && s.clip == audio.cues.Single(c => c.evt == "roar").clips[0]);
-        Assert.True(Arena.PlayUntil(() => game.boss.State == ArenaBoss.S.Chase));
+        Assert.True(Arena.PlayUntil(() => game.boss.State == ArenaBoss.BossState.Chase));
         Arena.Play(Arena.Frame);
         Assert.True(music.isPlaying);
         Assert.Equal(audio.musicVolume, music.volume, 3);

@@ -3,7 +3,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
-using S = ArenaBoss.S;
+using BossState = ArenaBoss.BossState;
 
 /// <summary>The rules, branches and error paths that the jobs rest on.</summary>
 public class RuleTests
@@ -17,13 +17,13 @@ public class RuleTests
         var (boss, player) = (game.boss, game.player);
         boss.variedStrikes = false;                     // the plain slam lands straight ahead
         float nose = boss.radius + boss.slamRadius * .45f;
-        Assert.True(Arena.PlayUntil(() => boss.State == S.Telegraph));
+        Assert.True(Arena.PlayUntil(() => boss.State == BossState.Telegraph));
         Arena.Place(game, nose + boss.slamRadius - .05f);
-        Assert.True(Arena.PlayUntil(() => boss.State == S.Recover));
+        Assert.True(Arena.PlayUntil(() => boss.State == BossState.Recover));
         Assert.Equal(100 - boss.slamDamage, player.HP);
-        Assert.True(Arena.PlayUntil(() => boss.State == S.Telegraph));
+        Assert.True(Arena.PlayUntil(() => boss.State == BossState.Telegraph));
         Arena.Place(game, nose + boss.slamRadius + .05f);
-        Assert.True(Arena.PlayUntil(() => boss.State == S.Recover));
+        Assert.True(Arena.PlayUntil(() => boss.State == BossState.Recover));
         Assert.Equal(100 - boss.slamDamage, player.HP);
     }
 
@@ -38,7 +38,7 @@ public class RuleTests
         Assert.False(boss.Phase2);
         boss.TakeHit(1, Vector3.zero);
         Assert.True(boss.Phase2);
-        Assert.Equal(S.Roar, boss.State);
+        Assert.Equal(BossState.Roar, boss.State);
         Assert.True(boss.shockRing.gameObject.activeSelf);
         boss.TakeHit(1, Vector3.zero);
         Assert.Single(events, "phase2");
@@ -46,7 +46,7 @@ public class RuleTests
 
         events.Clear();
         Arena.Place(game, 4);
-        Assert.True(Arena.PlayUntil(() => boss.State == S.Recover));
+        Assert.True(Arena.PlayUntil(() => boss.State == BossState.Recover));
         Assert.Equal(2, events.Count(e => e == "telegraph"));
         Assert.Equal(2, events.Count(e => e == "slam"));
     }
@@ -59,10 +59,10 @@ public class RuleTests
         Arena.Play(1);
         boss.TakeHit(10, Vector3.zero);
         Assert.Equal(100, boss.HP);
-        Assert.True(Arena.PlayUntil(() => boss.State == S.Chase));
+        Assert.True(Arena.PlayUntil(() => boss.State == BossState.Chase));
         player.TakeHit(player.HP);
         Arena.Play(Arena.Frame);
-        Assert.Equal(S.Victory, boss.State);
+        Assert.Equal(BossState.Victory, boss.State);
         boss.TakeHit(10, Vector3.zero);
         Assert.Equal(100, boss.HP);
         Assert.True(Arena.PlayUntil(() => game.result.enabled, 5));
@@ -76,7 +76,7 @@ public class RuleTests
         boss.TakeHit(10, Vector3.zero);
         Arena.Play(4);
         Assert.Equal(new[] { "boss_fall" }, events);
-        Assert.Equal(S.Dead, boss.State);
+        Assert.Equal(BossState.Dead, boss.State);
         Assert.Equal(100, player.HP);
     }
 

@@ -13,7 +13,7 @@ using UnityEngine;
 /// </summary>
 public class ArenaBoss : MonoBehaviour
 {
-    public enum S { Intro, Chase, Telegraph, Slam, Recover, Roar, Dead, Victory, Cast }
+    public enum BossState { Intro, Chase, Telegraph, Slam, Recover, Roar, Dead, Victory, Cast }
 
     [Header("Links")]
     public ArenaPlayer player;
@@ -104,10 +104,10 @@ public class ArenaBoss : MonoBehaviour
     public float FireballRelease => castRelease;
     float CastDuration => castDuration;
 
-    public S State { get; private set; }
+    public BossState State { get; private set; }
     public float HP { get; private set; }
     public bool Phase2 { get; private set; }
-    public bool Alive => State != S.Dead;
+    public bool Alive => State != BossState.Dead;
 
     /// <summary>Seconds spent in the current state.</summary>
     public float StateTime => t;
@@ -145,7 +145,7 @@ public class ArenaBoss : MonoBehaviour
     public void Init()
     {
         HP = maxHP;
-        State = S.Intro;
+        State = BossState.Intro;
         t = 0f;
         Phase2 = false;
         glow = glowBase;
@@ -204,11 +204,11 @@ public class ArenaBoss : MonoBehaviour
         if (variedStrikes && anim) anim.speed = playbackRate * scale;
     }
 
-    void Go(S s)
+    void Go(BossState s)
     {
-        if (State == S.Telegraph && warningRing) warningRing.gameObject.SetActive(false);
-        if (fireball && (s == S.Dead ||
-            (State == S.Cast && t < FireballRelease && s != S.Chase)))
+        if (State == BossState.Telegraph && warningRing) warningRing.gameObject.SetActive(false);
+        if (fireball && (s == BossState.Dead ||
+            (State == BossState.Cast && t < FireballRelease && s != BossState.Chase)))
             fireball.Clear(); // interrupted windup cannot keep charging/flying from the boss
         State = s;
         t = chaseRecoil = 0f;
@@ -218,7 +218,7 @@ public class ArenaBoss : MonoBehaviour
 
     public void TakeHit(float dmg, Vector3 from)
     {
-        if (!Alive || State == S.Intro || State == S.Victory) return;
+        if (!Alive || State == BossState.Intro || State == BossState.Victory) return;
         HP = Mathf.Max(0f, HP - dmg);
         flash = 0.09f;
         GameFeel.HitStop(0.06f);
@@ -228,10 +228,10 @@ public class ArenaBoss : MonoBehaviour
         // Flinch: a short recoil interrupts the boss's own swing, so a committed
         // hit always *does* something — the shake and sparks aren't carrying it
         // alone any more.
-        if (anim && (State == S.Chase || (variedStrikes && State == S.Recover)))
+        if (anim && (State == BossState.Chase || (variedStrikes && State == BossState.Recover)))
         {
             Play(hit);
-            if (variedStrikes && State == S.Chase) // its own flinch beat - a recover here would reseat the clip
+            if (variedStrikes && State == BossState.Chase) // its own flinch beat - a recover here would reseat the clip
             {
                 chaseRecoil = 0.28f;
                 pursuit = 0f;
@@ -241,7 +241,7 @@ public class ArenaBoss : MonoBehaviour
 
         if (HP <= 0f)
         {
-            Go(S.Dead);
+            Go(BossState.Dead);
             Play(death);
             GameFeel.HitStop(0.12f);
             GameFeel.SlowMo(0.25f, 2.8f);
@@ -253,7 +253,7 @@ public class ArenaBoss : MonoBehaviour
         if (!Phase2 && HP <= maxHP * 0.5f)
         {
             Phase2 = true;
-            Go(S.Roar);
+            Go(BossState.Roar);
             Play(roar);
             if (shockRing)
             {
@@ -281,21 +281,21 @@ public class ArenaBoss : MonoBehaviour
             OnEvent?.Invoke("fireball_impact");
         }
 
-        if (player && player.HP <= 0f && Alive && State != S.Victory &&
-            !string.IsNullOrEmpty(victory) && (State != S.Slam || t >= FollowThrough))
+        if (player && player.HP <= 0f && Alive && State != BossState.Victory &&
+            !string.IsNullOrEmpty(victory) && (State != BossState.Slam || t >= FollowThrough))
         {
-            Go(S.Victory); Play(victory);
+            Go(BossState.Victory); Play(victory);
             OnEvent?.Invoke("victory");
         }
 
         switch (State)
         {
-            case S.Intro:
+            case BossState.Intro:
                 if (t > 1f && t - dt <= 1f) { GameFeel.AddShake(0.6f, 1.4f); OnEvent?.Invoke("roar"); }
-                if (t >= introTime) { Go(S.Chase); Play(walk); OnEvent?.Invoke("intro"); }
+                if (t >= introTime) { Go(BossState.Chase); Play(walk); OnEvent?.Invoke("intro"); }
                 break;
 
-            case S.Chase:
+            case BossState.Chase:
                 Face(to, dt);
                 if (chaseRecoil > 0f)
                 {
@@ -338,7 +338,7 @@ public class ArenaBoss : MonoBehaviour
                     StartTelegraph();
                 break;
 
-            case S.Telegraph:
+            case BossState.Telegraph:
             {
                 // Wind-up keeps turning — it cannot be out-circled from directly behind —
                 // then the swing commits. Varied strikes also step in during the rest of
@@ -361,25 +361,25 @@ public class ArenaBoss : MonoBehaviour
                 break;
             }
 
-            case S.Slam:
+            case BossState.Slam:
                 if (t >= FollowThrough)
                 {
                     if (slamsLeft > 0 && !FireballReady) StartTelegraph();
-                    else { Go(S.Recover); Play(idle); }
+                    else { Go(BossState.Recover); Play(idle); }
                 }
                 break;
 
-            case S.Recover:
+            case BossState.Recover:
                 if (variedStrikes) Face(to, dt * 0.55f);
                 if (t >= Recovery)
                 {
                     // This strike's melee count reached the fireball tier.
                     if (FireballReady && player && player.HP > 0f) StartCast();
-                    else { Go(S.Chase); Play(walk); }
+                    else { Go(BossState.Chase); Play(walk); }
                 }
                 break;
 
-            case S.Cast:
+            case BossState.Cast:
                 // Keep tracking through the channel until the handoff, then forward.
                 if (t < FireballRelease - 0.14f) Face(to, dt * 0.62f);
                 if (t < FireballRelease)
@@ -397,15 +397,15 @@ public class ArenaBoss : MonoBehaviour
                     GameFeel.AddShake(0.28f, 0.31f);
                     OnEvent?.Invoke("fireball");
                 }
-                if (t >= CastDuration) { Go(S.Chase); Play(walk); }
+                if (t >= CastDuration) { Go(BossState.Chase); Play(walk); }
                 break;
 
-            case S.Roar:
+            case BossState.Roar:
                 if (t < dt * 1.5f) GameFeel.AddShake(0.55f, 1.3f);
-                if (t >= (roarTime > 0f ? roarTime : (variedStrikes ? 1.35f : 1.8f))) { Go(S.Chase); Play(walk); }
+                if (t >= (roarTime > 0f ? roarTime : (variedStrikes ? 1.35f : 1.8f))) { Go(BossState.Chase); Play(walk); }
                 break;
 
-            case S.Victory:
+            case BossState.Victory:
                 if (t < 0.42f) Face(to, dt * 0.55f);
                 if (t >= 0.85f && t - dt < 0.85f) { GameFeel.AddShake(0.3f, 0.6f); OnEvent?.Invoke("roar"); }
                 float land = victoryLanding;
@@ -417,7 +417,7 @@ public class ArenaBoss : MonoBehaviour
                 }
                 break;
 
-            case S.Dead:
+            case BossState.Dead:
                 if (t >= deathLanding && t - dt < deathLanding)
                 {
                     GameFeel.AddShake(0.45f, 0.8f);
@@ -438,14 +438,14 @@ public class ArenaBoss : MonoBehaviour
 
     void StartTelegraph()
     {
-        if (State != ArenaBoss.S.Slam) slamsLeft = Phase2 ? 1 : 0; // phase 2 dual-strike
+        if (State != BossState.Slam) slamsLeft = Phase2 ? 1 : 0; // phase 2 dual-strike
         else slamsLeft--;
         if (variedStrikes)
         {
             activeStrike = nextStrike;
             nextStrike = (nextStrike + 1) % StrikeStates.Length;
         }
-        Go(S.Telegraph);
+        Go(BossState.Telegraph);
         Play(variedStrikes ? StrikeStates[activeStrike] : slam, true);
         OnEvent?.Invoke("telegraph");
         if (warningRing)
@@ -457,7 +457,7 @@ public class ArenaBoss : MonoBehaviour
 
     void DoSlam()
     {
-        Go(S.Slam);
+        Go(BossState.Slam);
         meleeMoves++;
         Vector3 center = SlamCenter();
 
@@ -489,7 +489,7 @@ public class ArenaBoss : MonoBehaviour
 
     void StartCast()
     {
-        Go(S.Cast);
+        Go(BossState.Cast);
         Play(cast);
         OnEvent?.Invoke("fireball_charge");
     }
@@ -574,8 +574,8 @@ public class ArenaBoss : MonoBehaviour
         flash = Mathf.Max(0f, flash - dt);
         Color c = Phase2 ? new Color(1f, 0.08f, 0.04f) : coreBase;
         float pulse = 1f + Mathf.Sin(GameFeel.Now * (Phase2 ? 9f : 4f)) * 0.2f;
-        if (State == S.Telegraph) pulse *= 1.8f;
-        if (State == S.Dead) pulse *= Mathf.Clamp01(1f - t / 2.5f);
+        if (State == BossState.Telegraph) pulse *= 1.8f;
+        if (State == BossState.Dead) pulse *= Mathf.Clamp01(1f - t / 2.5f);
 
         if (coreRenderer)
         {
@@ -590,7 +590,7 @@ public class ArenaBoss : MonoBehaviour
         if (bodyRenderers != null && bodyRenderers.Length > 0)
         {
             float want = Phase2 ? glowPhase2 * (1f + Mathf.Sin(GameFeel.Now * 7.5f) * 0.22f) : glowBase;
-            if (State == S.Dead) want *= Mathf.Clamp01(1f - t / 3f);
+            if (State == BossState.Dead) want *= Mathf.Clamp01(1f - t / 3f);
             glow = Mathf.Lerp(glow, want, 1f - Mathf.Exp(-3f * dt));
             float hit = flash > 0f ? 2.2f : 0f; // every hit must *register*, not vanish into a busy model
             foreach (var r in bodyRenderers)
@@ -602,7 +602,7 @@ public class ArenaBoss : MonoBehaviour
             }
         }
 
-        if (runes) runes.SetColor("_EmissionColor", runesBase * (Phase2 ? 2.2f : 1f) * (State == S.Dead ? Mathf.Clamp01(1f - t / 3f) : 1f));
+        if (runes) runes.SetColor("_EmissionColor", runesBase * (Phase2 ? 2.2f : 1f) * (State == BossState.Dead ? Mathf.Clamp01(1f - t / 3f) : 1f));
     }
 
     void Procedural()
@@ -615,23 +615,23 @@ public class ArenaBoss : MonoBehaviour
 
         switch (State)
         {
-            case S.Intro:
-            case S.Roar:
+            case BossState.Intro:
+            case BossState.Roar:
                 p += Vector3.up * Mathf.Abs(Mathf.Sin(t * 14f)) * 0.06f;
                 r *= Quaternion.Euler(-8f * Mathf.Clamp01(t * 2f), 0f, Mathf.Sin(t * 30f) * 1.5f);
                 break;
-            case S.Chase:
+            case BossState.Chase:
                 p += Vector3.up * Mathf.Abs(Mathf.Sin(ph * 5f)) * 0.12f;
                 r *= Quaternion.Euler(0f, 0f, Mathf.Sin(ph * 5f) * 3f);
                 break;
-            case S.Telegraph:
+            case BossState.Telegraph:
             {
                 float k = Mathf.Clamp01(t / telegraphTime);
                 p += Vector3.up * k * 0.6f;
                 r *= Quaternion.Euler(-22f * k, 0f, 0f);
                 break;
             }
-            case S.Slam:
+            case BossState.Slam:
             {
                 // Crash down from the reared pose.
                 float k = Mathf.Clamp01(t / 0.12f);
@@ -639,14 +639,14 @@ public class ArenaBoss : MonoBehaviour
                 r *= Quaternion.Euler(Mathf.Lerp(-22f, 10f, k), 0f, 0f);
                 break;
             }
-            case S.Recover:
+            case BossState.Recover:
             {
                 float k = Mathf.Clamp01(t / 0.6f);
                 p += Vector3.up * Mathf.Lerp(-0.15f, 0f, k);
                 r *= Quaternion.Euler(Mathf.Lerp(10f, 0f, k), 0f, 0f);
                 break;
             }
-            case S.Dead:
+            case BossState.Dead:
             {
                 float k = Mathf.Clamp01(t / 2.2f);
                 p += Vector3.down * k * 1.2f;

@@ -572,7 +572,7 @@ public class ArenaPlayer : MonoBehaviour
             return new Vector2(Vector3.Dot(w, right), Vector3.Dot(w, fwd));
         }
         // Boss state edges
-        bool telegraph = boss.State == ArenaBoss.S.Telegraph;
+        bool telegraph = boss.State == ArenaBoss.BossState.Telegraph;
         if (telegraph && !wasTelegraph)
         {
             telegraphsSeen++;
@@ -580,16 +580,16 @@ public class ArenaPlayer : MonoBehaviour
         }
         wasTelegraph = telegraph;
         // After a cast starts, keep away from the boss for a while.
-        bool casting = boss.State == ArenaBoss.S.Cast;
+        bool casting = boss.State == ArenaBoss.BossState.Cast;
         if (casting && !wasCasting) retreatUntil = GameFeel.Now + 2.65f;
         wasCasting = casting;
         switch (boss.State)
         {
-            case ArenaBoss.S.Intro:
-            case ArenaBoss.S.Roar:
+            case ArenaBoss.BossState.Intro:
+            case ArenaBoss.BossState.Roar:
                 if (dist < 8f) move = Local(-toTarget.normalized) * 0.6f;
                 return;
-            case ArenaBoss.S.Telegraph:
+            case ArenaBoss.BossState.Telegraph:
                 if (!takeOneOnPurpose && boss.StateTime > 0.18f && dist < boss.attackRange + 2.5f)
                 {
                     float sign = LeftDodges <= RightDodges ? -1f : 1f;   // alternate so both sides fill
@@ -600,7 +600,7 @@ public class ArenaPlayer : MonoBehaviour
                     dodge = true;
                 }
                 return;
-            case ArenaBoss.S.Cast:
+            case ArenaBoss.BossState.Cast:
                 if (boss.StateTime < boss.FireballRelease - 0.13f) {   // clear of the blast region
                     move = Local(-toTarget.normalized);
                     return;
@@ -612,10 +612,10 @@ public class ArenaPlayer : MonoBehaviour
                     dodge = true;
                 }
                 return;
-            case ArenaBoss.S.Slam:   // stand still
+            case ArenaBoss.BossState.Slam:   // stand still
                 return;
         }
-        if (boss.State == ArenaBoss.S.Chase && GameFeel.Now < retreatUntil)
+        if (boss.State == ArenaBoss.BossState.Chase && GameFeel.Now < retreatUntil)
         {   // keep away while the cast winds down
             move = Local(-toTarget.normalized);
             return;
