@@ -3,7 +3,7 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using E = UnityEngine.InputSystem.Keyboard;
+using UnityEngine.InputSystem;
 
 public class ArenaGame : MonoBehaviour
 {
@@ -105,7 +105,7 @@ public class ArenaGame : MonoBehaviour
                 smokeTest = false;
             }
         }
-        if (retry && retry.enabled && E.current?.rKey.wasPressedThisFrame == true)
+        if (retry && retry.enabled && Keyboard.current?.rKey.wasPressedThisFrame == true)
             SceneManager.LoadScene(gameObject.scene.buildIndex);
     }
 

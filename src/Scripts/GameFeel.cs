@@ -22,20 +22,20 @@ public static class GameFeel
         shakeUntil = 0f;
     }
 
-    // 1.1 hit-stop: freeze enemy timebase only (Step→0). Extends, never shortens.
+    // Hit-stop: freeze enemy timebase only (Step→0). Extends, never shortens.
     public static void HitStop(float seconds)
     {
         hitStopUntil = Mathf.Max(hitStopUntil, Now + seconds);
     }
 
-    // 1.2 slow-mo: enemy timebase scaled by scale for the given seconds, player unaffected.
+    // Slow-mo: enemy timebase scaled by scale for the given seconds, player unaffected.
     public static void SlowMo(float scale, float seconds)
     {
         slowScale = scale;
         slowUntil = Now + seconds;
     }
 
-    // 1.3 shake: replace only if stronger. Remaining amp = shakeAmp·clamp01(remaining/len);
+    // Shake: replace only if stronger. Remaining amp = shakeAmp·clamp01(remaining/len);
     // decays linearly to 0 over the given seconds. Uses Now (scene starts at 0).
     public static void AddShake(float amplitude, float seconds)
     {
@@ -63,7 +63,7 @@ public static class GameFeel
         return shakeAmp * Mathf.Clamp01((shakeUntil - Now) / shakeLen);
     }
 
-    // 1.4 shake: world-space offset on all three axes.
+    // Shake: world-space offset on all three axes.
     // Perlin-noise jitter per component, recentred ±0.5, scaled by amplitude.
     public static Vector3 ShakeOffset()
     {

@@ -100,7 +100,7 @@ public class ArenaSpringBones : MonoBehaviour
         {
             var bones = chain.bones;
             int n = bones.Length;
-            // 1. Every chain starts bind-pose so the FK rotations can be re-derived from scratch.
+            // Every chain starts bind-pose so the FK rotations can be re-derived from scratch.
             for (int i = 0; i < n; i++)
                 bones[i].localRotation = chain.rest[i];
             for (int i = 0; i < n; i++)
@@ -126,7 +126,7 @@ public class ArenaSpringBones : MonoBehaviour
                         PushOut(ref pos, k, chain.radius);
                     if (pos.y < floorHeight + chain.radius * 0.5f)
                         pos.y = floorHeight + chain.radius * 0.5f;
-                    // 2. Distance and angle constraints.
+                    // Distance and angle constraints.
                     Vector3 rest = chain.target[i] - chain.target[i - 1];
                     float length = rest.magnitude;
                     Vector3 dir = pos - chain.current[i - 1];
