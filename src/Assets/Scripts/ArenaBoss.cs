@@ -102,7 +102,6 @@ public class ArenaBoss : MonoBehaviour
 
     /// <summary>When in the cast clip the fireball leaves the hand.</summary>
     public float FireballRelease => castRelease;
-    float CastDuration => castDuration;
 
     public BossState State { get; private set; }
     public float HP { get; private set; }
@@ -397,7 +396,7 @@ public class ArenaBoss : MonoBehaviour
                     GameFeel.AddShake(0.28f, 0.31f);
                     OnEvent?.Invoke("fireball");
                 }
-                if (t >= CastDuration) { Go(BossState.Chase); Play(walk); }
+                if (t >= castDuration) { Go(BossState.Chase); Play(walk); }
                 break;
 
             case BossState.Roar:
@@ -408,8 +407,7 @@ public class ArenaBoss : MonoBehaviour
             case BossState.Victory:
                 if (t < 0.42f) Face(to, dt * 0.55f);
                 if (t >= 0.85f && t - dt < 0.85f) { GameFeel.AddShake(0.3f, 0.6f); OnEvent?.Invoke("roar"); }
-                float land = victoryLanding;
-                if (t >= land && t - dt < land)
+                if (t >= victoryLanding && t - dt < victoryLanding)
                 {
                     GameFeel.AddShake(0.4f, 0.5f);
                     if (slamDust) { slamDust.transform.position = transform.position + transform.forward * 0.48f; slamDust.Emit(52); }

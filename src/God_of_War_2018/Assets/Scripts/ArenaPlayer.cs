@@ -125,7 +125,7 @@ public class ArenaPlayer : MonoBehaviour
     public Control Controls { get; private set; }
 
     // Game facts for sounds and effects - see ArenaGame.
-    public event System.Action<string> OnEvent;
+    public event Action<string> OnEvent;
 
     void Awake()
     {
@@ -376,8 +376,7 @@ public class ArenaPlayer : MonoBehaviour
     private void MoveAlongFloor(Vector3 offset)
     {
         if (offset.sqrMagnitude <= 0f) return;
-        float nextHeight;
-        if (arenaFloor && !ArenaGame.TryFloorHeight(arenaFloor, transform.position + offset + offset.normalized * 0.16f, out nextHeight)) return;   // arena rim: block
+        if (arenaFloor && !ArenaGame.TryFloorHeight(arenaFloor, transform.position + offset + offset.normalized * 0.16f, out _)) return;   // arena rim: block
         cc.Move(offset);
     }
 
@@ -422,7 +421,7 @@ public class ArenaPlayer : MonoBehaviour
     {
         if (!corpseProbe || !arenaFloor || !anim)
             return;
-        Vector3 pull = -base.transform.forward;
+        Vector3 pull = -transform.forward;
         for (int step = 0; step <= 5; step++)
         {
             Vector3 shift = pull * (step * 0.3f);
@@ -436,7 +435,7 @@ public class ArenaPlayer : MonoBehaviour
                 && Mathf.Abs(middleY - backY) <= 0.09f
                 && Mathf.Abs(middleY - frontY) <= 0.09f)
             {
-                corpseOffset = base.transform.InverseTransformVector(shift);
+                corpseOffset = transform.InverseTransformVector(shift);
                 corpseFloor = middleY;
                 return;
             }
@@ -479,8 +478,7 @@ public class ArenaPlayer : MonoBehaviour
         float before = boss.HP;
         boss.TakeHit(attackDamage, transform.position);
         if (attackCombos && boss.HP < before) {   // a hit that connected, not a guard
-            int hits = ++comboHits;
-            LongestCombo = Mathf.Max(LongestCombo, hits);
+            LongestCombo = Mathf.Max(LongestCombo, ++comboHits);
         }
         if (attackCombos && attackStep == 3 && boss.HP < before)
             OnEvent?.Invoke("hit_heavy");
@@ -621,8 +619,7 @@ public class ArenaPlayer : MonoBehaviour
             return;
         }
         Vector3 toAttack = ToAttackTarget();
-        float operativeRange = MeleeReach;
-        if (toAttack.magnitude > operativeRange - (attackTarget ? 0.15f : 0.3f))
+        if (toAttack.magnitude > MeleeReach - (attackTarget ? 0.15f : 0.3f))
             move = Local(toAttack.normalized);
         else
             attack = true;

@@ -127,12 +127,11 @@ public class ArenaSpringBones : MonoBehaviour
                     if (pos.y < floorHeight + chain.radius * 0.5f)
                         pos.y = floorHeight + chain.radius * 0.5f;
                     // Distance and angle constraints.
-                    Vector3 rest = chain.target[i] - chain.target[i - 1];
-                    float length = rest.magnitude;
+                    Vector3 restDir = chain.target[i] - chain.target[i - 1];
+                    float length = restDir.magnitude;
                     Vector3 dir = pos - chain.current[i - 1];
                     if (dir.sqrMagnitude > 1e-10f)
                     {
-                        Vector3 restDir = (chain.target[i] - chain.target[i - 1]);
                         float bend = Vector3.Angle(restDir, dir) * Mathf.Deg2Rad;
                         if (bend > limit)   // swing past the bend limit around to it
                             dir = Vector3.Slerp(restDir.normalized, dir.normalized, limit / bend);
