@@ -100,7 +100,7 @@ public class ArenaAudio : MonoBehaviour
 
     float[] Stereo48k(AudioClip clip)
     {
-        if (cache.TryGetValue(clip, out var dst8)) return dst8;
+        if (cache.TryGetValue(clip, out var cached)) return cached;
         var data = new float[clip.samples * clip.channels];
         clip.GetData(data, 0);
         int n = Mathf.CeilToInt(clip.samples * ((float)Rate / clip.frequency));
@@ -244,14 +244,14 @@ public class ArenaAudio : MonoBehaviour
         for (int i = 0; i < count; i++)
         {
             float now = (pushed + i) / (float)Rate;
-            float o2 = musicMuffled <= 0f ? 1f : phase2At < 0f || now < phase2At
+            float open = musicMuffled <= 0f ? 1f : phase2At < 0f || now < phase2At
                 ? 0f : Mathf.Clamp01((now - phase2At) / 1.5f);
             for (int ch = 0; ch < 2; ch++)
             {
                 int k = i * 2 + ch;
                 float m = musicBuf[pushed * 2 + k];
                 lp[ch] += a * (m - lp[ch]);
-                float music = Mathf.Lerp(lp[ch], m * phase2MusicGain, o2 * o2);
+                float music = Mathf.Lerp(lp[ch], m * phase2MusicGain, open * open);
                 float s = mix[pushed * 2 + k] + music;
                 o[k] = s / (1f + Mathf.Abs(s) * 0.6f);
             }

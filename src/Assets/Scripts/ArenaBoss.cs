@@ -346,10 +346,10 @@ public class ArenaBoss : MonoBehaviour
                 {
                     float horizon = Windup * 0.55f;    // turn first, then step in
                     if (t < horizon) Face(to, dt * 0.55f);
-                    float dir = Vector3.Dot(transform.forward, to);
+                    float ahead = Vector3.Dot(transform.forward, to);
                     float skating = Mathf.Max(0f, Mathf.Min(t, Windup) - Mathf.Max(t - dt, horizon));
                     float lead = activeStrike == 1 ? 0.65f : 1.5f;
-                    Advance(Mathf.Min(skating * lead, Mathf.Max(0f, dir - 2.65f)), dt);
+                    Advance(Mathf.Min(skating * lead, Mathf.Max(0f, ahead - 2.65f)), dt);
                 }
                 else Face(to, dt * 0.35f);
                 // Whoosh ahead of the impact: a long wind-up gets the heavy one, a short one the fast one.

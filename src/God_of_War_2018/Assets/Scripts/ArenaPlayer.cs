@@ -533,11 +533,11 @@ public class ArenaPlayer : MonoBehaviour
         var ms = Mouse.current;
         if (kb != null)
         {
-            float z = kb.wKey.isPressed ? 1 : 0, x = kb.aKey.isPressed ? 1 : 0, s = kb.sKey.isPressed ? 1 : 0, d = kb.dKey.isPressed ? 1 : 0;
-            move = new Vector2(d - x, z - s);
+            float w = kb.wKey.isPressed ? 1 : 0, a = kb.aKey.isPressed ? 1 : 0, s = kb.sKey.isPressed ? 1 : 0, d = kb.dKey.isPressed ? 1 : 0;
+            move = new Vector2(d - a, w - s);
             dodge = kb.spaceKey.wasPressedThisFrame;
-            if (z != 0 || kb.wKey.wasPressedThisFrame) Controls |= Control.W;
-            if (x != 0 || kb.aKey.wasPressedThisFrame) Controls |= Control.A;
+            if (w != 0 || kb.wKey.wasPressedThisFrame) Controls |= Control.W;
+            if (a != 0 || kb.aKey.wasPressedThisFrame) Controls |= Control.A;
             if (s != 0 || kb.sKey.wasPressedThisFrame) Controls |= Control.S;
             if (d != 0 || kb.dKey.wasPressedThisFrame) Controls |= Control.D;
             if (dodge || kb.spaceKey.isPressed) Controls |= Control.Space;
@@ -592,8 +592,8 @@ public class ArenaPlayer : MonoBehaviour
                 {
                     float sign = LeftDodges <= RightDodges ? -1f : 1f;   // alternate so both sides fill
                     float away = attackTarget ? 0.45f : 1f;
-                    Vector3 out_ = Vector3.Cross(Vector3.up, toTarget.normalized);
-                    Vector3 dir = (-toTarget.normalized * away + out_ * sign).normalized;
+                    Vector3 side = Vector3.Cross(Vector3.up, toTarget.normalized);
+                    Vector3 dir = (-toTarget.normalized * away + side * sign).normalized;
                     move = Local(dir);
                     dodge = true;
                 }
