@@ -164,7 +164,7 @@ public class PresentationTests
         Arena.Play(boss.introTime - .1f);
         Assert.True(Vector3.Distance(cam.position, eyes) < start * .5f);
         Assert.InRange(game.cam.fieldOfView, 38, 39);
-        Assert.True(Arena.PlayUntil(() => boss.State == ArenaBoss.BossState.Chase));
+        Assert.True(Arena.PlayUntil(() => boss.State == BossState.Chase));
         Arena.Play(2);
         // Behind the player, on the line from the boss, looking past the player toward the boss.
         Vector3 fromBoss = player.transform.position - boss.transform.position; fromBoss.y = 0;
@@ -196,7 +196,7 @@ public class PresentationTests
         var (boss, player) = (game.boss, game.player);
         Arena.Play(2.5f);
         Assert.Equal((0f, 1f), (game.hud.alpha, game.nameCard.alpha));
-        Assert.True(Arena.PlayUntil(() => boss.State == ArenaBoss.BossState.Chase));
+        Assert.True(Arena.PlayUntil(() => boss.State == BossState.Chase));
         Arena.Play(2);
         Assert.Equal((1f, 0f), (game.hud.alpha, game.nameCard.alpha));
         Assert.Equal(1, game.bossBar.trail.fillAmount);   // revealed
@@ -250,7 +250,7 @@ public class PresentationTests
 
         Arena.Play(1.1f);                                       // the roar
         Assert.Contains(sources, s => s.isPlaying && s.clip == audio.cues.Single(c => c.evt == "roar").clips[0]);
-        Assert.True(Arena.PlayUntil(() => game.boss.State == ArenaBoss.BossState.Chase));
+        Assert.True(Arena.PlayUntil(() => game.boss.State == BossState.Chase));
         Arena.Play(Arena.Frame);
         Assert.True(music.isPlaying);
         Assert.Equal(audio.musicVolume, music.volume, 3);
